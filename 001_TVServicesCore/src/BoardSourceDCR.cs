@@ -1,0 +1,13 @@
+namespace TVServices.Core
+{
+    /// <summary>
+    /// Board source type defined in this file.
+    /// </summary>
+    public class BoardSourceDCR : BoardSource
+    {
+        public BoardSourceDCR()
+        {
+
+        }
+    }
+}

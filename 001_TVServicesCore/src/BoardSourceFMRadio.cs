@@ -1,0 +1,13 @@
+namespace TVServices.Core
+{
+   /// <summary>
+   /// Board source type for FM radio.
+   /// </summary>
+   public class BoardSourceFMRadio : BoardSource
+    {
+       public BoardSourceFMRadio()
+       {
+
+       }
+    }
+}

@@ -1,0 +1,42 @@
+namespace WinTVPublic
+{
+	/// <summary>
+	/// Pairs a display label with the stream's XML; SelectSubtitle reads the Type and PID from the
+	/// XML.
+	/// </summary>
+	public class SubtitleDescriptor
+	{
+		private string description;
+		private string xml;
+
+		public SubtitleDescriptor(string description, string xml)
+		{
+			this.description = description;
+			this.xml = xml;
+		}
+
+		public string Description
+		{
+			get
+			{
+				return this.description;
+			}
+			set
+			{
+				this.description = value;
+			}
+		}
+
+		public string Xml
+		{
+			get
+			{
+				return this.xml;
+			}
+			set
+			{
+				this.xml = value;
+			}
+		}
+	}
+}
