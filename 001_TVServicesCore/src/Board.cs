@@ -250,7 +250,7 @@ namespace TVServices.Core
 				DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
 				DbConnection conn = dbHelper.GetDatabaseConnection();
 				DbCommand cmd = conn.CreateCommand();
-				cmd.CommandText = "select count(*) from hcwBoardChannels where channel_id=" + channel.ID + " and board_id=" + BoardID;
+				cmd.CommandText = "select count(*) from privitiaBoardChannels where channel_id=" + channel.ID + " and board_id=" + BoardID;
 				object obj = cmd.ExecuteScalar();
 				int count = 0;
 				if (!Convert.IsDBNull(obj))
@@ -334,10 +334,14 @@ namespace TVServices.Core
 				int cardNumber = 0;
 				foreach (BoardSource src in board.sources)
 				{
-					// Only the five types below get a name. Any other source, such as analog,
-					// keeps the empty string in all three columns.
+					// Only the six types below get a name, the one that GetBoardSources reads back.
+					// Any other source keeps the empty string in all three columns.
 					string sourceName = "";
-					if (src is BoardSourceATSC)
+					if (src is BoardSourceAnalog)
+					{
+						sourceName = "Analog Tuner";
+					}
+					else if (src is BoardSourceATSC)
 					{
 						sourceName = "ATSC";
 					}

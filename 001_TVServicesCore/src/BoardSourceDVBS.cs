@@ -35,6 +35,7 @@ namespace TVServices.Core
     public DiseqcType Diseqc
     {
       get { return diseqc; }
+      set { diseqc = value; }
     }
     public List<LNB> LNBs
     {
@@ -58,6 +59,19 @@ namespace TVServices.Core
         {
           lnbID = Convert.ToInt32(obj) + 1;
         }
+        // The DiSEqC mode lives in hcwDeviceSources under this source's id, where LoadSpecifics
+        // reads it.
+        cmd.CommandText = "delete from hcwDeviceSources where id = ?";
+        cmd.Parameters.Add(dbHelper.GetDatabaseParameter("@id", System.Data.DbType.Int32));
+        cmd.Parameters[0].Value = this.deviceSourceID;
+        cmd.ExecuteNonQuery();
+        cmd = conn.CreateCommand();
+        cmd.CommandText = "insert into hcwDeviceSources (id, diseqc) values (?, ?)";
+        cmd.Parameters.Add(dbHelper.GetDatabaseParameter("@id", System.Data.DbType.Int32));
+        cmd.Parameters.Add(dbHelper.GetDatabaseParameter("@diseqc", System.Data.DbType.Int32));
+        cmd.Parameters[0].Value = this.deviceSourceID;
+        cmd.Parameters[1].Value = (int)diseqc;
+        cmd.ExecuteNonQuery();
         int lnbNo = 1;
         foreach (LNB lnb in lnbs)
         {

@@ -35,10 +35,12 @@ namespace TVServices.Core
             // If neither key exists, privitiaRegKey is null and this line throws while the static
             // singleton is being built, so no instance is ever created.
             String dbFile = (String)privitiaRegKey.GetValue("DBQ", @"C:\Users\Public\WinTV\Channel Database\privitiaChanDB_5.mdb");
-            privitiaRegKey.Close();
 
-            dbConnectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=\"" + dbFile + "\";User Id=admin;Password=";
-            dbProviderFactoryString = "System.Data.OleDb.OleDbFactory";
+            // The same key may name another provider factory and its connection string; the Jet
+            // ones stay the defaults.
+            dbConnectionString = (String)privitiaRegKey.GetValue("ConnectionString", "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=\"" + dbFile + "\";User Id=admin;Password=");
+            dbProviderFactoryString = (String)privitiaRegKey.GetValue("ProviderFactory", "System.Data.OleDb.OleDbFactory");
+            privitiaRegKey.Close();
             dbIdentityQuery = "select @@identity";
 
             try

@@ -51,12 +51,12 @@ namespace TVServices.Core
       // Loaded once here; later edits to the file on disk are not seen until the process restarts.
       settingsDocument.Load(_dataDirectory + "settings.xml");
 
-      // Full path of the module file of this assembly; everything from the last backslash onward
-      // is cut off to leave its folder.
+      // Full path of the module file of this assembly; everything from the last directory
+      // separator onward is cut off to leave its folder.
       _installDirectory = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
       // For "C:\Prog\TV\core.dll" this gives "C:\Prog\TV", then the trailing backslash is added
       // below.
-      _installDirectory = _installDirectory.Substring(0, _installDirectory.LastIndexOf("\\"));
+      _installDirectory = _installDirectory.Substring(0, _installDirectory.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
       if (!_installDirectory.EndsWith("\\")) _installDirectory += "\\";
     }
     #region fields
