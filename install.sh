@@ -32,7 +32,7 @@ cp "$here/stubs/TVServices.MultiMedia/broadcast.xml" "$data/broadcast.xml"
 reg=$(mktemp --suffix=.cs)
 cat > "$reg" <<CS
 var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\\Norrinix\\WinTV7");
-k.SetValue("DataDirectory", "$data/");
+k.SetValue("DataDirectory", "$data");
 k.Close();
 k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\\ODBC\\ODBC.ini\\PRIVITIA_mdb");
 k.SetValue("DBQ", "$db");

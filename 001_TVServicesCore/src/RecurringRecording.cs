@@ -150,8 +150,6 @@ namespace TVServices.Core
 
                 System.Data.Common.DbConnection con = db.GetDatabaseConnection();
 
-                DatabaseHelper.GetInstance().FreeDatabaseConnection(con);
-
                 // create delete recording schedule command
                 System.Data.Common.DbCommand dbDeleteAssociatedRecordsCmd = con.CreateCommand();
                 // status < STATUS_COMPLETED (2) matches only pending (0) and recording (1).

@@ -160,8 +160,6 @@ namespace TVServices.Core
 
                 System.Data.Common.DbConnection con = db.GetDatabaseConnection();
 
-                DatabaseHelper.GetInstance().FreeDatabaseConnection(con);
-
                 // create delete recording schedule command
                 System.Data.Common.DbCommand dbDeleteCommand = con.CreateCommand();
                 // A never-saved object (id 0) matches no row unless one really has ID 0.
