@@ -5,8 +5,16 @@
 #   TV_DB_NAME    MariaDB database and user                                      tvservices
 #   TV_EXTEND_URL the remote channel server (stubs/extend)                       http://127.0.0.1:8089
 #   MONO_REGISTRY_PATH  where Mono keeps the registry (unset: Mono's default)
-# An existing database is dropped and made anew.
+# An existing database is dropped and made anew. The apt packages it lacks are installed first.
 set -euo pipefail
+need=""
+for p in mono-complete xvfb mariadb-server gcc; do
+  dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
+done
+if [ -n "$need" ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
+fi
 here=$(cd "$(dirname "$0")" && pwd)
 data=${TV_DATA_DIR:-/var/lib/tvservices}
 db=${TV_DB_NAME:-tvservices}

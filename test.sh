@@ -1,17 +1,9 @@
 #!/usr/bin/env bash
-# Builds and runs the tests on a clean checkout: installs the apt packages it lacks, installs a
+# Builds and runs the tests on a clean checkout: installs (with the apt packages it lacks) a
 # database, registry and data folder of the tests' own (under .test/), then runs dotnet test under
 # Mono inside Xvfb.
 set -euo pipefail
 cd "$(dirname "$0")"
-need=""
-for p in mono-complete xvfb mariadb-server gcc; do
-  dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
-done
-if [ -n "$need" ]; then
-  apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
-fi
 export MONO_IOMAP=all
 export MONO_REGISTRY_PATH=$PWD/.test/registry
 export TV_DATA_DIR=$PWD/.test/data

@@ -10,6 +10,7 @@ using TVServices.Core;
 using TVServices.MultiMedia;
 using WinTVPublic.Internal;
 using NativeMMS;
+using ServiceFactory2 = TVServices.MultiMedia.ServiceFactory;
 
 
 namespace WinTVPublic
@@ -517,6 +518,13 @@ namespace WinTVPublic
 
 		public void SelectAudio(AudioDescriptor audioDescriptor)
 		{
+			if (controller != null)
+			{
+				XmlDocument doc = new XmlDocument();
+				doc.LoadXml(audioDescriptor.Xml);
+
+				controller.SelectAudioStream(int.Parse(doc.SelectSingleNode("/Subtitle/PID").InnerText));
+			}
 		}
 		
 		public List<SubtitleDescriptor> GetSubtitleStreams()
