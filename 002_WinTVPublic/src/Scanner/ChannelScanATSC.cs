@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using TVServices.Core;
 
 namespace WinTVPublic.Scanner
@@ -6,20 +5,10 @@ namespace WinTVPublic.Scanner
 	/// <summary>
 	/// ATSC scan of a range of channel numbers.
 	/// </summary>
-	public class ChannelScanATSC : ChannelScanBase
+	public class ChannelScanATSC : ChannelScanByNumber
 	{
-		private int startChannel;
-		private int endChannel;
-
-		public ChannelScanATSC(Board board, int startChannel, int endChannel) : base(board)
+		public ChannelScanATSC(Board board, int startChannel, int endChannel) : base(board, "ATSC", startChannel, endChannel)
 		{
-			this.startChannel = startChannel;
-			this.endChannel = endChannel;
-		}
-
-		protected override List<Channel> GetProbes()
-		{
-			return GetChannelNumberProbes("ATSC", startChannel, endChannel);
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using TVServices.Core;
 
 namespace WinTVPublic.Scanner
@@ -7,24 +6,16 @@ namespace WinTVPublic.Scanner
 	/// Analogue scan of antenna channels 2 to 69 or cable channels 1 to 125; the country and the
 	/// tuning type are kept on the channels found.
 	/// </summary>
-	public class ChannelScanAnalog : ChannelScanBase
+	public class ChannelScanAnalog : ChannelScanByNumber
 	{
 		private int countryCode;
 		private AnalogTuningType analogTuningType;
 
-		public ChannelScanAnalog(Board board, int countryCode, AnalogTuningType analogTuningType) : base(board)
+		public ChannelScanAnalog(Board board, int countryCode, AnalogTuningType analogTuningType)
+			: base(board, "Analog", analogTuningType == AnalogTuningType.Antenna ? 2 : 1, analogTuningType == AnalogTuningType.Antenna ? 69 : 125)
 		{
 			this.countryCode = countryCode;
 			this.analogTuningType = analogTuningType;
-		}
-
-		protected override List<Channel> GetProbes()
-		{
-			if (analogTuningType == AnalogTuningType.Antenna)
-			{
-				return GetChannelNumberProbes("Analog", 2, 69);
-			}
-			return GetChannelNumberProbes("Analog", 1, 125);
 		}
 
 		protected override void KeepSettings(Channel channel)

@@ -37,19 +37,6 @@ namespace WinTVPublic.Scanner
 		{
 		}
 
-		protected static List<Channel> GetChannelNumberProbes(string sourceType, int startChannel, int endChannel)
-		{
-			List<Channel> probes = new List<Channel>();
-			for (int number = startChannel; number <= endChannel; number++)
-			{
-				Channel probe = new Channel();
-				probe.SourceType = sourceType;
-				probe.ChannelNumber = number;
-				probes.Add(probe);
-			}
-			return probes;
-		}
-
 		public int Start_C()
 		{
 			stopping = false;

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using TVServices.Core;
 
 namespace WinTVPublic.Scanner
@@ -6,20 +5,10 @@ namespace WinTVPublic.Scanner
 	/// <summary>
 	/// Clear QAM scan of a range of channel numbers.
 	/// </summary>
-	public class ChannelScanQAM : ChannelScanBase
+	public class ChannelScanQAM : ChannelScanByNumber
 	{
-		private int startChannel;
-		private int endChannel;
-
-		public ChannelScanQAM(Board board, int startChannel, int endChannel) : base(board)
+		public ChannelScanQAM(Board board, int startChannel, int endChannel) : base(board, "Clear QAM", startChannel, endChannel)
 		{
-			this.startChannel = startChannel;
-			this.endChannel = endChannel;
-		}
-
-		protected override List<Channel> GetProbes()
-		{
-			return GetChannelNumberProbes("Clear QAM", startChannel, endChannel);
 		}
 	}
 }
