@@ -81,17 +81,18 @@ namespace WinTVPublic
 				channel = defaultChannels[0];
 			}
 			
+			// A paused session is stopped fully, which also clears the controller, so a new one is
+			// taken as on a first switch.
+			if (bPaused)
+			{
+				Stop();
+			}
 			if (controller == null)
             {
 				controller = ServiceFactory2.GetInstance(windowHandle).GetLiveTVController(windowHandle, channel);
 			}
 			else
 			{
-				// A paused session is stopped fully, which also clears the controller.
-				if (bPaused)
-				{
-					Stop();
-				}
 				if (liveRecording)
 				{
 					StopRecording();
@@ -108,8 +109,6 @@ namespace WinTVPublic
 				}
 			}
 			
-			// The controller is reached without a null check here; after the paused Stop above it
-			// is null.
 			if (!controller.StartLiveTV(channel, true))
 			{
 				return false;
@@ -207,6 +206,9 @@ namespace WinTVPublic
 			{
 				if (liveRecording)
 					StopRecording();
+
+				// The subtitle thread is ended and the OSD hidden while the controller is still set.
+				HideClosedCaptions();
 				
 				// Locked so the subtitle worker, which also locks the controller, is not mid-call
 				// while it stops.
@@ -400,8 +402,7 @@ namespace WinTVPublic
 
 
 		/// <summary>
-		/// Runs until aborted. It dereferences the controller, so Stop while it runs makes the next
-		/// lock throw and ends the thread.
+		/// Runs until aborted by HideClosedCaptions, which Stop also calls.
 		/// </summary>
 		private void WorkerThread()
 		{

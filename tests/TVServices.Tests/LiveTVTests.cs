@@ -153,5 +153,30 @@ namespace TVServices.Tests
             tv.SelectSubtitleStream_C(0);
             Assert.Null(Field(tv, "subtitleRenderer"));
         }
+
+        [Fact]
+        public void StopEndsTheSubtitleThreadAndHidesTheOsd()
+        {
+            tv = factory.StartLiveTV(IntPtr.Zero, newsOne);
+            object controller = Field(tv, "controller");
+            tv.SelectSubtitleStream_C(1);
+            Thread subtitles = (Thread)Field(tv, "subtitleThread");
+            Thread.Sleep(400);
+
+            tv.Stop_C();
+
+            Assert.Null(Field(controller, "osd"));
+            Assert.True(subtitles.Join(1000));
+        }
+
+        [Fact]
+        public void PausedSessionSwitchesOnAFreshController()
+        {
+            tv = factory.StartLiveTV(IntPtr.Zero, newsOne);
+            tv.Pause_C();
+
+            Assert.Equal(1, tv.SwitchToChannel_C(satNews));
+            Assert.Equal(88, tv.GetSignalStrength_C());
+        }
     }
 }
