@@ -240,10 +240,8 @@ namespace WinTVPublic
 		public ScheduledRecording ScheduleOneOffRecording(string name, Channel channel, DateTime startTime, int durationInSeconds, RecordingProfile recordingProfile)
 		{
 			int quality = 0;
-			// The start is converted to UTC, but the end is worked out from the unconverted start,
-			// so the two can be on different clocks.
 			DateTime UTCTime = startTime.ToUniversalTime();
-			DateTime endTime = startTime.AddSeconds(durationInSeconds);
+			DateTime endTime = UTCTime.AddSeconds(durationInSeconds);
 			ScheduledRecording sRecord = null;
 			// Nothing is saved when the service reports a clash; the caller then gets null.
 			if (ServiceFactory2.GetInstance(IntPtr.Zero).RecordingPossible(channel, UTCTime, endTime,null))
@@ -272,10 +270,8 @@ namespace WinTVPublic
 		public RecurringRecording ScheduleRecurringRecording(string name, Channel channel, DateTime startTime, int durationInSeconds, RecordingProfile recordingProfile, int dayMask, DateTime recurringPeriodStartDate, DateTime recurringPeriodEndDate)
 		{
 			int quality = 0;
-			// As with one-off recordings, only the start is made UTC; the end is the local start
-			// plus the duration.
 			DateTime thisStartTime = startTime.ToUniversalTime();
-			DateTime thisEndTime = startTime.AddSeconds(durationInSeconds);
+			DateTime thisEndTime = thisStartTime.AddSeconds(durationInSeconds);
 			RecurringRecording recur = new RecurringRecording();
 			recur.Channel = channel.PreferredNumber;
 			recur.Name = name;

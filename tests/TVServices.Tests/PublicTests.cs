@@ -137,6 +137,29 @@ namespace TVServices.Tests
         }
 
         [Fact]
+        public void ScheduledEndIsTheUtcStartPlusTheDuration()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                DateTime berlin = new DateTime(2027, 3, 1, 21, 15, 0, DateTimeKind.Local);
+                factory.ScheduleOneOffRecording("Film", satNews, berlin, 1200, RecordingProfile.Good);
+                factory.ScheduleRecurringRecording("News", newsOne, berlin.AddHours(-2), 1800, RecordingProfile.Fair,
+                    1 << (int)DayOfWeek.Tuesday, berlin.Date, berlin.Date.AddDays(1));
+
+                Assert.Equal(new[] { "03-01 20:15-20:35", "03-02 18:15-18:45" },
+                    factory.GetPendingRecordings().Select(r => r.StartTime.ToString("MM-dd HH:mm-") + r.EndTime.ToString("HH:mm")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void CompletedRecordingsAreListed()
         {
             new ScheduledRecording { Name = "done", Status = ScheduledRecording.STATUS_COMPLETED, StartTime = DateTime.Now, EndTime = DateTime.Now }.Save();
