@@ -59,6 +59,16 @@ namespace TVServices.Tests
         }
 
         [Fact]
+        public void EachStartBeginsWithNoChannelsFound()
+        {
+            IChannelScan scan = factory.GetChannelScannerDVBT(factory.GetBoards()[2], 538000);
+            Scan(scan);
+            Scan(scan);
+
+            Assert.Equal("Finished, 1 channels found", ChannelTests.Bstr(scan.GetStatusDescription_C()));
+        }
+
+        [Fact]
         public void AtscAndQamScansFindTheChannelsInTheirRange()
         {
             Assert.Empty(Scan(factory.GetChannelScannerATSC_C(hvr1800, 2, 21)));

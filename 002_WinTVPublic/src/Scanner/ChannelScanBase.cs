@@ -40,6 +40,10 @@ namespace WinTVPublic.Scanner
 		public int Start_C()
 		{
 			stopping = false;
+			lock (channels)
+			{
+				channels.Clear();
+			}
 			scanThread = new Thread(new ThreadStart(this.Scan));
 			scanThread.Name = "Channel Scan Thread";
 			scanThread.IsBackground = true;
