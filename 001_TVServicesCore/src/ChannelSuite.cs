@@ -292,9 +292,7 @@ namespace TVServices.Core
                         }
                         // now save the channels for this suite
                         DbCommand dbChanSuiteCommand = dbConnection.CreateCommand();
-                        // Only two placeholders exist, but three parameters are added, so the
-                        // enabled flag is bound to no column.
-                        dbChanSuiteCommand.CommandText = "insert into privitiaSuiteSet (suite_id, channel_id) values (?, ?)";
+                        dbChanSuiteCommand.CommandText = "insert into privitiaSuiteSet (suite_id, channel_id, enabled_flag) values (?, ?, ?)";
                         dbChanSuiteCommand.Parameters.Add(helper.GetDatabaseParameter("@suite_id", DbType.Int32));
                         dbChanSuiteCommand.Parameters.Add(helper.GetDatabaseParameter("@channel_id", DbType.Int32));
                         dbChanSuiteCommand.Parameters.Add(helper.GetDatabaseParameter("@enabled_flag", DbType.Boolean));

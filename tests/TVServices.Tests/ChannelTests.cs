@@ -23,7 +23,7 @@ namespace TVServices.Tests
         public static Channel Digital(string name, int sid)
         {
             Channel c = new Channel { PreferredName = name, SourceType = "DVB-S", Frequency = 11034000, Polarization = 2, SymbolRate = 27500,
-                SID = sid, TSID = 1100, ONID = 318, ServiceType = 1, Provider = "Sat Co", FEC = 3, LNBID = 1 };
+                SID = sid, TSID = 1100, ONID = 318, ServiceType = 1, Provider = "Sat Co", FEC = 3, LNBID = 1, Enabled = true };
             c.AddPID(new Channel.PID(1701, 2));
             c.AddPID(new Channel.PID(1702, 3));
             c.Save();

@@ -38,6 +38,18 @@ namespace TVServices.Tests
         }
 
         [Fact]
+        public void ChannelIsSavedIntoASuiteWithItsEnabledFlag()
+        {
+            Channel a = ChannelTests.Digital("Sat News", 1701);
+            Channel b = ChannelTests.Digital("Sat Radio", 1702);
+            b.Enabled = false;
+            ChannelSuite mine = new ChannelSuite { Name = "Mine", Channels = new List<Channel> { a, b } };
+            ChannelSuite.SaveSuites(new List<ChannelSuite> { mine }, false);
+
+            Assert.Equal(new[] { true, false }, Channel.GetAllChannels(false, mine).OrderBy(c => c.ID).Select(c => c.Enabled));
+        }
+
+        [Fact]
         public void CompleteSetReplacesCustomSuitesAndMembership()
         {
             Channel a = ChannelTests.Digital("Sat News", 1701);
