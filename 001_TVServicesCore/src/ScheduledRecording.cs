@@ -375,7 +375,7 @@ namespace TVServices.Core
                     // appear in the result with their new ids.
                     System.Threading.Thread.Sleep(2500);
                     // now reload the list
-                    ret = ScheduledRecording.GetAllScheduledRecordings("where status >= 1");
+                    ret = ScheduledRecording.GetAllScheduledRecordings("where status >= 1", true);
                 }
 
             }

@@ -70,6 +70,16 @@ namespace TVServices.Tests
         }
 
         [Fact]
+        public void ReadyRecordingsStayNewestFirstWhenALooseFileIsTakenIn()
+        {
+            string film = Path.Combine(folder, "film.ts");
+            Scheduled("yesterday", ScheduledRecording.STATUS_COMPLETED, DateTime.UtcNow.AddDays(-1));
+            File.WriteAllBytes(film, new byte[1000001]);
+
+            Assert.Equal(new[] { film, "yesterday" }, ScheduledRecording.GetReadyRecordings().Select(r => r.Name));
+        }
+
+        [Fact]
         public void CompletedRecordingFollowsItsFileToTheOtherExtension()
         {
             string mpg = Path.Combine(folder, "show.mpg");
