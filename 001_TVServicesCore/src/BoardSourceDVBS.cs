@@ -20,9 +20,9 @@ namespace TVServices.Core
         public bool Enabled;
         public string FriendlyName = "LNB_1";
         public string SatelliteName = "0130 HOTBIRD 1,2,3,4,6 (13.0E)";
-        public int LowOsc = 9750000;
-        public int HighOsc = 10600000;
-        public int LnbSwitch = 11700000;
+        public int LowOsc = 9750;
+        public int HighOsc = 10600;
+        public int LnbSwitch = 11700;
     }
     public enum DiseqcType
     {

@@ -87,5 +87,18 @@ namespace TVServices.Tests
             Assert.Equal("0192 ASTRA 1 (19.2E)", loaded.LNBs[1].SatelliteName);
             Assert.True(loaded.LNBs.All(l => l.Enabled && l.LowOsc == 9750 && l.HighOsc == 10600 && l.LnbSwitch == 11700));
         }
+
+        [Fact]
+        public void LnbLeftAtItsDefaultsLoadsBackAtThem()
+        {
+            Board board = Board.CreateNewBoard("HVR4000");
+            BoardSourceDVBS source = (BoardSourceDVBS)Reload(board).GetSourceByName("DVB-S");
+            source.LNBs.Add(new BoardSourceDVBS.LNB { Enabled = true });
+            source.SaveLNBs();
+
+            BoardSourceDVBS.LNB loaded = ((BoardSourceDVBS)Reload(board).GetSourceByName("DVB-S")).LNBs[0];
+
+            Assert.Equal(new[] { 9750, 10600, 11700 }, new[] { loaded.LowOsc, loaded.HighOsc, loaded.LnbSwitch });
+        }
     }
 }
