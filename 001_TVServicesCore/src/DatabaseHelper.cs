@@ -30,17 +30,16 @@ namespace TVServices.Core
             RegistryKey privitiaRegKey = Registry.LocalMachine.OpenSubKey(@"Software\ODBC\ODBC.ini\PRIVITIA_mdb", false);
             if (privitiaRegKey == null)
             {
-                privitiaRegKey = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\ODBC\ODBC.ini", false);
+                privitiaRegKey = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\ODBC\ODBC.ini\PRIVITIA_mdb", false);
             }
-            // If neither key exists, privitiaRegKey is null and this line throws while the static
-            // singleton is being built, so no instance is ever created.
-            String dbFile = (String)privitiaRegKey.GetValue("DBQ", @"C:\Users\Public\WinTV\Channel Database\privitiaChanDB_5.mdb");
+            // If neither key exists, every value below takes its default.
+            String dbFile = (String)privitiaRegKey?.GetValue("DBQ") ?? @"C:\Users\Public\WinTV\Channel Database\privitiaChanDB_5.mdb";
 
             // The same key may name another provider factory and its connection string; the Jet
             // ones stay the defaults.
-            dbConnectionString = (String)privitiaRegKey.GetValue("ConnectionString", "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=\"" + dbFile + "\";User Id=admin;Password=");
-            dbProviderFactoryString = (String)privitiaRegKey.GetValue("ProviderFactory", "System.Data.OleDb.OleDbFactory");
-            privitiaRegKey.Close();
+            dbConnectionString = (String)privitiaRegKey?.GetValue("ConnectionString") ?? "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=\"" + dbFile + "\";User Id=admin;Password=";
+            dbProviderFactoryString = (String)privitiaRegKey?.GetValue("ProviderFactory") ?? "System.Data.OleDb.OleDbFactory";
+            privitiaRegKey?.Close();
             dbIdentityQuery = "select @@identity";
 
             try
@@ -214,6 +213,8 @@ namespace TVServices.Core
                 }
                 catch (Exception e)
                 {
+                    // A connection that could not be opened is not handed out.
+                    dbConnection = null;
                     Logger.Error("Unexpected critical error getting database connection: " + e.ToString());
                 }
             }

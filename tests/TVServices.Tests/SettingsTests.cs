@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Microsoft.Win32;
 using TVServices.Core;
 using Xunit;
 
@@ -89,6 +90,60 @@ namespace TVServices.Tests
             Assert.Equal(0L, Convert.ToInt64(Db.Scalar("select count(*) from privitiaRatingDimensionValues")));
             Assert.Equal("default", ChannelTests.Digital("Sat News", 1701).EpgSource);
             Assert.Equal("default", Channel.GetAllChannels().Single().EpgSource);
+        }
+
+        [Fact]
+        public void DatabaseKeyIsReadFromTheThirtyTwoBitViewAndMayBeMissing()
+        {
+            Assert.Equal("Open", ConnectInFreshProcessState(@"Software\Wow6432Node\ODBC\ODBC.ini\PRIVITIA_mdb"));
+            Assert.Equal("none", ConnectInFreshProcessState(null));
+        }
+
+        /// <summary>Runs DatabaseHelper's first use in a new app domain whose registry holds the
+        /// test database's key under the given path only, or no key at all.</summary>
+        static string ConnectInFreshProcessState(string keyPath)
+        {
+            RegistryKey real = Registry.LocalMachine.OpenSubKey(@"Software\ODBC\ODBC.ini\PRIVITIA_mdb");
+            string registry = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string before = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+            AppDomain domain = AppDomain.CreateDomain("registry", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("key", keyPath);
+                foreach (string name in new[] { "DBQ", "ProviderFactory", "ConnectionString" })
+                {
+                    domain.SetData(name, real.GetValue(name));
+                }
+                domain.DoCallBack(FreshDomain.Connect);
+                return (string)domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", before);
+                Directory.Delete(registry, true);
+            }
+        }
+
+        /// <summary>Apart from the test class, whose static settings need the registry.</summary>
+        static class FreshDomain
+        {
+            public static void Connect()
+            {
+                AppDomain domain = AppDomain.CurrentDomain;
+                if (domain.GetData("key") != null)
+                {
+                    RegistryKey key = Registry.LocalMachine.CreateSubKey((string)domain.GetData("key"));
+                    foreach (string name in new[] { "DBQ", "ProviderFactory", "ConnectionString" })
+                    {
+                        key.SetValue(name, domain.GetData(name));
+                    }
+                    key.Close();
+                }
+                System.Data.Common.DbConnection conn = DatabaseHelper.GetInstance().GetDatabaseConnection();
+                domain.SetData("result", conn == null ? "none" : conn.State.ToString());
+            }
         }
     }
 }
