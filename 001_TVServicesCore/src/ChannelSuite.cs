@@ -47,10 +47,11 @@ namespace TVServices.Core
         public static List<ChannelSuite> GetAllSuites()
         {
             List<ChannelSuite> suites = new List<ChannelSuite>();
+            DbConnection dbConnection = null;
 
             try
             { 
-                DbConnection dbConnection = DatabaseHelper.GetInstance().GetDatabaseConnection();
+                dbConnection = DatabaseHelper.GetInstance().GetDatabaseConnection();
 
                 DbCommand dbCommand = dbConnection.CreateCommand();
                 String sql = "select * from privitiaSuites";
@@ -67,12 +68,13 @@ namespace TVServices.Core
                 }
 
                 // The connection goes back to the pool only on success; if the reader throws, the
-                // connection is neither pooled nor closed.
+                // connection is closed instead, which also closes the reader.
                 dbReader.Close();
                 DatabaseHelper.GetInstance().FreeDatabaseConnection(dbConnection);
             }
             catch (Exception ex)
             {
+                dbConnection?.Close();
                 Logger.Error("Unexpected error loading channels: "+ex.ToString());
             }
 
@@ -231,29 +233,39 @@ namespace TVServices.Core
 
         /// <summary>
         /// When completeSet is true, custom suites (id 100 and up) are deleted first and each saved
-        /// suite's membership is cleared before it is rewritten.
+        /// suite's membership is cleared before it is rewritten. Returns false when the save
+        /// failed, which is logged.
         /// </summary>
-        public static void SaveSuites(List<ChannelSuite> suites, bool completeSet)
+        public static bool SaveSuites(List<ChannelSuite> suites, bool completeSet)
         {
             if (completeSet)
             {
                 DeleteCustomSuites();
             }
+            DbConnection dbConnection = null;
             try
             {
                 DatabaseHelper helper = DatabaseHelper.GetInstance();
-                DbConnection dbConnection = helper.GetDatabaseConnection();
+                dbConnection = helper.GetDatabaseConnection();
 
-                // Custom suites are renumbered from 100 in list order on every save, so their ids
-                // are not stable between saves.
+                // New custom suites take the ids from 100, or after the highest one still saved,
+                // in list order; on a complete save every custom suite is new, so their ids are
+                // not stable between saves.
                 int autoID = 100;
+                DbCommand maxCommand = dbConnection.CreateCommand();
+                maxCommand.CommandText = "select max(id) from privitiaSuites";
+                object maxID = maxCommand.ExecuteScalar();
+                if (!Convert.IsDBNull(maxID) && Convert.ToInt32(maxID) >= autoID)
+                {
+                    autoID = Convert.ToInt32(maxID) + 1;
+                }
                 foreach (ChannelSuite suite in suites)
                 {
                     // Suite 1 is never written by this method.
                     if (suite.ID != 1)
                     {
                         // this is a new suite - insert into privitiaSuites
-                        if (suite.ID == -1 || suite.ID >= 100)
+                        if (suite.ID == -1 || (completeSet && suite.ID >= 100))
                         {
                             DbCommand dbInsertCommand = dbConnection.CreateCommand();
                             dbInsertCommand.CommandText = "insert into privitiaSuites (id, name, last_channel_number, description) values (?,?,?,?)";
@@ -317,10 +329,13 @@ namespace TVServices.Core
                 }
                 dbConnection.Close();
                 dbConnection.Dispose();
+                return true;
             }
             catch (Exception ex)
             {
+                dbConnection?.Close();
                 Logger.Error("Unexpected error saving channel suite: " + ex.ToString());
+                return false;
             }
         }
 

@@ -47,6 +47,13 @@ namespace TVServices.Tests
             ChannelSuite.SaveSuites(new List<ChannelSuite> { mine }, false);
 
             Assert.Equal(new[] { true, false }, Channel.GetAllChannels(false, mine).OrderBy(c => c.ID).Select(c => c.Enabled));
+
+            mine.Channels = new List<Channel> { ChannelTests.Digital("Sat Film", 1703) };
+            ChannelSuite more = new ChannelSuite { Name = "More", Channels = new List<Channel> { a } };
+            Assert.True(ChannelSuite.SaveSuites(new List<ChannelSuite> { mine, more }, false));
+            Assert.Equal(new[] { 100, 101 }, new[] { mine.ID, more.ID });
+            Assert.Equal(3, Channel.GetAllChannels(false, mine).Count);
+            Assert.False(ChannelSuite.SaveSuites(new List<ChannelSuite> { new ChannelSuite { Name = "No list" } }, false));
         }
 
         [Fact]
