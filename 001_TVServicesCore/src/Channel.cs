@@ -441,13 +441,11 @@ namespace TVServices.Core
                     dbCommand.ExecuteNonQuery();
 
                     dbCommand = dbConnection.CreateCommand();
-                    // This also clears suite rows left behind by any channel that no longer
-                    // exists, not just this one.
-                    dbCommand.CommandText = "delete from privitiaSuiteSet where channel_id not in (select id from privitiaChannels)";
+                    dbCommand.CommandText = "delete from privitiaServiceDigital where parent_id = " + serviceID;
                     dbCommand.ExecuteNonQuery();
 
                     dbCommand = dbConnection.CreateCommand();
-                    dbCommand.CommandText = "delete from privitiaServiceDigital where parent_id = " + serviceID;
+                    dbCommand.CommandText = "delete from privitiaServiceAnalogue where parent_id = " + serviceID;
                     dbCommand.ExecuteNonQuery();
 
                     dbCommand = dbConnection.CreateCommand();
@@ -457,6 +455,12 @@ namespace TVServices.Core
                     dbCommand = dbConnection.CreateCommand();
                     // This deletes every channel that shares this service id.
                     dbCommand.CommandText = "delete from privitiaChannels where service_id = " + serviceID;
+                    dbCommand.ExecuteNonQuery();
+
+                    dbCommand = dbConnection.CreateCommand();
+                    // Run after the channels are gone, so it also clears the suite rows of the
+                    // channels that shared this service, and of any channel that no longer exists.
+                    dbCommand.CommandText = "delete from privitiaSuiteSet where channel_id not in (select id from privitiaChannels)";
                     dbCommand.ExecuteNonQuery();
 
                     dbCommand = dbConnection.CreateCommand();
@@ -560,11 +564,13 @@ namespace TVServices.Core
                 return;
             }
 
+            bool newChannel = (id == 0);
+            DbConnection dbConnection = null;
             try
             {
                 DatabaseHelper db = DatabaseHelper.GetInstance();
 
-                DbConnection dbConnection = db.GetDatabaseConnection();
+                dbConnection = db.GetDatabaseConnection();
 
                 DbCommand dbCommand;
 
@@ -858,7 +864,20 @@ namespace TVServices.Core
             }
             catch (Exception e)
             {
+                dbConnection?.Close();
                 Logger.Error("Unexpected error saving channel: " + e.ToString());
+                // A new channel that failed midway is taken out again and keeps id 0, so the
+                // caller sees it unsaved. With no channel row yet, Delete finds only the service.
+                if (newChannel && serviceID != 0)
+                {
+                    if (id == 0)
+                    {
+                        id = -1;
+                    }
+                    Delete();
+                    id = 0;
+                    serviceID = 0;
+                }
             }
         }
 
@@ -944,6 +963,7 @@ namespace TVServices.Core
         private static List<Channel> GetAllChannels(String extraClause, bool enabledOnly, ChannelSuite channelSuite)
         {
             List<Channel> channels = new List<Channel>();
+            DbConnection dbConnection = null;
             try
             {
                 // Suite id -2 is served entirely by ExtendClient, and this database is not
@@ -981,7 +1001,7 @@ namespace TVServices.Core
                     channelSuiteSelector += " and " + extraClause + " ";
                 }
 
-                DbConnection dbConnection = DatabaseHelper.GetInstance().GetDatabaseConnection();
+                dbConnection = DatabaseHelper.GetInstance().GetDatabaseConnection();
 
                 DbCommand dbCommand = dbConnection.CreateCommand();
 
@@ -1174,7 +1194,9 @@ namespace TVServices.Core
             catch (Exception e)
             {
                 // Any failure is logged here, and the channels read so far are still returned, so
-                // a caller can get a partial or empty list rather than an exception.
+                // a caller can get a partial or empty list rather than an exception. The connection
+                // is closed, which also closes an open reader.
+                dbConnection?.Close();
                 Console.WriteLine("Unexpected error loading channels: " + e.ToString());
                 Logger.Error("Unexpected error loading channels: " + e.ToString());
             }
