@@ -160,9 +160,9 @@ namespace WinTVPublic
 				int i = 0;
 				foreach (string desc in controller.GetAudioStreamDescriptions())
 				{
-					// Numeric element names such as <0> are not legal XML names, so this block
-					// will not parse as XML.
-					s += "    <" + i + ">" + desc + "</" + i + ">\n";
+					// Each stream is named by its index after a letter, since a bare number is not
+					// a legal XML name.
+					s += "    <Stream" + i + ">" + desc + "</Stream" + i + ">\n";
 					i++;
 				}
 
@@ -476,12 +476,10 @@ namespace WinTVPublic
 
 			if (controller != null)
 			{
-				try
+				// A bad stream entry is logged and skipped, and the entries after it are still read.
+				foreach (string xml in controller.GetAudioStreamDescriptions())
 				{
-
-					// One bad stream entry ends the loop, so the list holds only the entries
-					// before it.
-					foreach (string xml in controller.GetAudioStreamDescriptions())
+					try
 					{
 						XmlDocument doc = new XmlDocument();
 						doc.LoadXml(xml);
@@ -491,9 +489,10 @@ namespace WinTVPublic
 
 						audioDescriptors.Add(new AudioDescriptor(description, xml));
 					}
-				}
-				catch (Exception ex)
-				{
+					catch (Exception ex)
+					{
+						Logger.Error("Unexpected error reading audio stream: " + ex.ToString());
+					}
 				}
 			}
 
@@ -707,15 +706,15 @@ namespace WinTVPublic
 
 		public int GetSignalQuality()
 		{
-			// No null check here, unlike most members; with no controller this throws.
-			int quality = controller.GetSignalQuality();
+			// With no controller, before tuning or after Stop, there is no signal.
+			int quality = controller != null ? controller.GetSignalQuality() : 0;
 			return quality;
 		}
 		public int GetSignalStrength()
 		{
 			// The created server object is not used.
 			TVServer ss = new TVServer();
-			int strength = controller.GetSignalStrength();
+			int strength = controller != null ? controller.GetSignalStrength() : 0;
 			return strength;
 		}
 		

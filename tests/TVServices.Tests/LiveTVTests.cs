@@ -34,6 +34,7 @@ namespace TVServices.Tests
             Assert.Equal(60, analog.GetSignalStrength_C());
             analog.Stop_C();
             Assert.Equal(0, analog.HasSignal_C());
+            Assert.Equal(new[] { 0, 0 }, new[] { analog.GetSignalStrength_C(), analog.GetSignalQuality_C() });
         }
 
         [Fact]
@@ -101,7 +102,9 @@ namespace TVServices.Tests
             Assert.True(new FileInfo(shot).Length > 0);
             Assert.Equal(System.Drawing.Color.Magenta, tv.GetOSDTransparentColor());
             Assert.Contains("<Channel>News One</Channel>", tv.GetMetaData());
-            Assert.Contains("<0><Subtitle><Description>English</Description>", tv.GetMetaData());
+            XmlDocument metadata = new XmlDocument();
+            metadata.LoadXml(tv.GetMetaData());
+            Assert.Equal("English", metadata.SelectSingleNode("/MetaData/AudioStreams/*[1]/Subtitle/Description").InnerText);
             Assert.Equal("News One teletext", Encoding.ASCII.GetString(tv.GetTeletextData(100, 0, out language, out lastPage, out maxSubPage)));
             Assert.Null(tv.GetTeletextData(101, 0, out language, out lastPage, out maxSubPage));
         }
