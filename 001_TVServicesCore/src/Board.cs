@@ -413,10 +413,11 @@ namespace TVServices.Core
 		public static List<Board> GetAllBoards()
 		{
 			List<Board> boards = new List<Board>();
+			DbConnection conn = null;
 			try
 			{
 				DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
-				DbConnection conn = dbHelper.GetDatabaseConnection();
+				conn = dbHelper.GetDatabaseConnection();
 				DbCommand cmdBoards = conn.CreateCommand();
 				cmdBoards.CommandText = "select * from hcwBoards";
 				DbDataReader reader = cmdBoards.ExecuteReader();
@@ -440,6 +441,8 @@ namespace TVServices.Core
 			}
 			catch (Exception exc)
 			{
+				// Closing the connection also closes an open reader.
+				conn?.Close();
 				Logger.Error("Unexpected error in Board.GetAllBoards(): " + exc.ToString());
 			}
 			return boards;

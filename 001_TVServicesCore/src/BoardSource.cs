@@ -42,10 +42,11 @@ namespace TVServices.Core
 		public static List<BoardSource> GetBoardSources(Board board)
 		{
 			List<BoardSource> sources = new List<BoardSource>();
+			DbConnection conn = null;
 			try
 			{
 				DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
-				DbConnection conn = dbHelper.GetDatabaseConnection();
+				conn = dbHelper.GetDatabaseConnection();
 
 				DbCommand cmdTuners = conn.CreateCommand();
 				cmdTuners.CommandText = "select * from hcwDevices where board_id=" + board.BoardID;
@@ -100,16 +101,22 @@ namespace TVServices.Core
 				}
 				reader.Close();
 				dbHelper.FreeDatabaseConnection(conn);
+				conn = null;
 
 				// This runs after the reader is closed and the connection freed, because each
-				// LoadSpecifics opens its own connection. Any error leaves a partial or empty list
-				// with nothing logged.
+				// LoadSpecifics opens its own connection. Any error is logged and leaves a partial
+				// or empty list.
 				foreach (BoardSource src in sources)
 				{   // load source specific settings
 					src.LoadSpecifics();
 				}
 			}
-			catch (Exception) { }
+			catch (Exception exc)
+			{
+				// Closing the connection also closes an open reader.
+				conn?.Close();
+				Logger.Error("Unexpected error loading board sources: " + exc.ToString());
+			}
 			return sources;
 		}
 	}

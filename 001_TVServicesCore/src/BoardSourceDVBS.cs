@@ -47,10 +47,11 @@ namespace TVServices.Core
     /// </summary>
     public void SaveLNBs()
     {
+      DbConnection conn = null;
       try
       {
         DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
-        DbConnection conn = dbHelper.GetDatabaseConnection();
+        conn = dbHelper.GetDatabaseConnection();
         DbCommand cmd = conn.CreateCommand();
         cmd.CommandText = "select max(id) from hcwSatelliteSources";
         object obj = cmd.ExecuteScalar();
@@ -104,6 +105,7 @@ namespace TVServices.Core
       }
       catch (Exception exc)
       {
+        conn?.Close();
         Logger.Error("Unexpected error saving LNBs: " + exc.ToString());
       }
     }
@@ -113,10 +115,11 @@ namespace TVServices.Core
     /// </summary>
     protected override void LoadSpecifics()
     {
+      DbConnection conn = null;
       try
       {
         DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
-        DbConnection conn = dbHelper.GetDatabaseConnection();
+        conn = dbHelper.GetDatabaseConnection();
 
         DbCommand cmd = conn.CreateCommand();
         cmd.CommandText = "select diseqc from hcwDeviceSources where id=" + this.deviceSourceID;
@@ -162,6 +165,8 @@ namespace TVServices.Core
       }
       catch (Exception exc)
       {
+        // Closing the connection also closes an open reader.
+        conn?.Close();
         Logger.Error("Unexpected error loading DVB-S device specifics: " + exc.ToString());
       }
     }

@@ -14,6 +14,7 @@ namespace TVServices.Core
         private static bool initialised = false;
         private static bool doConsoleOutput = false;
         private static string logFileName = "logs\\log.txt";
+        private static readonly object openLock = new object();
 
         private Logger()
         {
@@ -34,23 +35,27 @@ namespace TVServices.Core
             try
             {
                 // The flag is set before opening, so a failed open is never retried and all later
-                // messages reach only the console, if that is enabled.
-                if (!initialised)
+                // messages reach only the console, if that is enabled. The lock makes a thread that
+                // logs at the same moment wait for the open instead of finding no writer.
+                lock (openLock)
                 {
-                    initialised = true;
-                    try
+                    if (!initialised)
                     {
-                        // Under a vhost app domain no file is opened and the first message is
-                        // dropped, even from the console.
-                        if (AppDomain.CurrentDomain.FriendlyName.ToLower().Contains("vhost"))
+                        initialised = true;
+                        try
                         {
-                            return;
+                            // Under a vhost app domain no file is opened and the first message is
+                            // dropped, even from the console.
+                            if (AppDomain.CurrentDomain.FriendlyName.ToLower().Contains("vhost"))
+                            {
+                                return;
+                            }
+                            SystemSettings settings = SystemSettings.GetInstance();
+                            writer = File.CreateText(settings.GetDataDirectory() + logFileName);
                         }
-                        SystemSettings settings = SystemSettings.GetInstance();
-                        writer = File.CreateText(settings.GetDataDirectory() + logFileName);
-                    }
-                    catch (Exception) 
-                    { 
+                        catch (Exception) 
+                        { 
+                        }
                     }
                 }
 

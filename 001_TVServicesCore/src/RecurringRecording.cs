@@ -185,11 +185,12 @@ namespace TVServices.Core
         /// </summary>
         public void Save()
         {
+            System.Data.Common.DbConnection con = null;
             try
             {
                 DatabaseHelper db = DatabaseHelper.GetInstance();
 
-                System.Data.Common.DbConnection con = db.GetDatabaseConnection();
+                con = db.GetDatabaseConnection();
 
                 System.Data.Common.DbCommand dbCmd;
                 System.Data.Common.DbCommand dbLastIDCmd;
@@ -311,6 +312,7 @@ namespace TVServices.Core
             }
             catch (Exception ex)
             {
+                con?.Close();
                 Logger.Error("Unexpected error saving RecurringRecording: " + ex.ToString());
             }
         }
@@ -344,10 +346,11 @@ namespace TVServices.Core
         {
             List<RecurringRecording> results = new List<RecurringRecording>();
 
+            System.Data.Common.DbConnection con = null;
             try
             {
 
-                System.Data.Common.DbConnection con = DatabaseHelper.GetInstance().GetDatabaseConnection();
+                con = DatabaseHelper.GetInstance().GetDatabaseConnection();
 
                 System.Data.Common.DbCommand dbRecCmd = con.CreateCommand();
                 String cmd = "select * from privitiaRecurringRecording";
@@ -395,6 +398,8 @@ namespace TVServices.Core
             }
             catch (Exception ex)
             {
+                // Closing the connection also closes an open reader.
+                con?.Close();
                 Logger.Error("Unexpected error loading RecurringRecording list: " + ex.ToString());
             }
 
@@ -413,10 +418,11 @@ namespace TVServices.Core
             List<RecurringRecording> results = new List<RecurringRecording>();
 
             // get entries from the db
+            System.Data.Common.DbConnection con = null;
             try
             {
 
-                System.Data.Common.DbConnection con = DatabaseHelper.GetInstance().GetDatabaseConnection();
+                con = DatabaseHelper.GetInstance().GetDatabaseConnection();
 
                 System.Data.Common.DbCommand dbRecCmd = con.CreateCommand();
                 String cmd = "select * from privitiaRecurringRecording";
@@ -464,6 +470,8 @@ namespace TVServices.Core
             }
             catch (Exception ex)
             {
+                // Closing the connection also closes an open reader.
+                con?.Close();
                 Logger.Error("Unexpected error loading RecurringRecording list: " + ex.ToString());
             }
 

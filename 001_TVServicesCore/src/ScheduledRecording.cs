@@ -183,11 +183,12 @@ namespace TVServices.Core
         /// </summary>
         public void Save()
         {
+            System.Data.Common.DbConnection con = null;
             try
             {
                 DatabaseHelper db = DatabaseHelper.GetInstance();
 
-                System.Data.Common.DbConnection con = db.GetDatabaseConnection();
+                con = db.GetDatabaseConnection();
 
                 System.Data.Common.DbCommand dbCmd;
                 System.Data.Common.DbCommand dbLastIDCmd;
@@ -281,6 +282,7 @@ namespace TVServices.Core
             }
             catch (Exception ex)
             {
+                con?.Close();
                 Logger.Error("Unexpected error saving ScheduledRecording: " + ex.ToString());
             }
         }
@@ -411,10 +413,11 @@ namespace TVServices.Core
         private static List<ScheduledRecording> GetAllScheduledRecordings(string clause, bool decending)
         {
             List<ScheduledRecording> results = new List<ScheduledRecording>();
+            System.Data.Common.DbConnection con = null;
             try
             {
                 List<ScheduledRecording> fiddleList = new List<ScheduledRecording>();
-                System.Data.Common.DbConnection con = DatabaseHelper.GetInstance().GetDatabaseConnection();
+                con = DatabaseHelper.GetInstance().GetDatabaseConnection();
 
                 System.Data.Common.DbCommand dbRecCmd = con.CreateCommand();
                 String cmd = "select * from privitiaScheduledRecording";
@@ -504,6 +507,7 @@ namespace TVServices.Core
                 }
                 recReader.Close();
                 DatabaseHelper.GetInstance().FreeDatabaseConnection(con);
+                con = null;
                 // do the fiddle - can't do this above as the recv library uses the
                 // same database as tvservice, and it deadlocks
                 foreach (ScheduledRecording sr in fiddleList)
@@ -514,6 +518,8 @@ namespace TVServices.Core
             }
             catch (Exception ex)
             {
+                // Closing the connection also closes an open reader.
+                con?.Close();
                 Logger.Error("Unexpected error loading ScheduledRecording list: " + ex.ToString());
             }
 
