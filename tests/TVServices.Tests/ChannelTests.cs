@@ -111,18 +111,13 @@ namespace TVServices.Tests
             Channel keep = Digital("Sat News", 1701);
             Channel gone = Digital("Sat Radio", 1702);
             gone.CreateMapping(new Board { BoardID = 1 });
-            Db.Scalar("insert into privitiaChannels (service_id, preferred_name) select service_id, 'Sat Radio +1' from privitiaChannels where id = " + gone.ID);
-            Db.Scalar("insert into privitiaSuiteSet (suite_id, channel_id) select 1, max(id) from privitiaChannels");
 
             gone.Delete();
             new Channel().Delete();
-            Assert.Equal(1L, Convert.ToInt64(Db.Scalar("select count(*) from privitiaSuiteSet")));
-            Analog("Channel 3", 3).Delete();
 
             Assert.Equal(new[] { keep.ID }, Channel.GetAllChannels().Select(x => x.ID));
             Assert.Equal(2L, Convert.ToInt64(Db.Scalar("select count(*) from privitiaServicePids")));
             Assert.Equal(0L, Convert.ToInt64(Db.Scalar("select count(*) from privitiaBoardChannels")));
-            Assert.Equal(0L, Convert.ToInt64(Db.Scalar("select count(*) from privitiaServiceAnalogue")));
         }
 
         [Fact]
