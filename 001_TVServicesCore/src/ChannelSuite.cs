@@ -255,9 +255,9 @@ namespace TVServices.Core
                 DbCommand maxCommand = dbConnection.CreateCommand();
                 maxCommand.CommandText = "select max(id) from privitiaSuites";
                 object maxID = maxCommand.ExecuteScalar();
-                if (!Convert.IsDBNull(maxID) && Convert.ToInt32(maxID) >= autoID)
+                if (!Convert.IsDBNull(maxID))
                 {
-                    autoID = Convert.ToInt32(maxID) + 1;
+                    autoID = Math.Max(autoID, Convert.ToInt32(maxID) + 1);
                 }
                 foreach (ChannelSuite suite in suites)
                 {
