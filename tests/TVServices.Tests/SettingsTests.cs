@@ -111,7 +111,7 @@ namespace TVServices.Tests
             try
             {
                 domain.SetData("key", keyPath);
-                foreach (string name in new[] { "DBQ", "ProviderFactory", "ConnectionString" })
+                foreach (string name in FreshDomain.ValueNames)
                 {
                     domain.SetData(name, real.GetValue(name));
                 }
@@ -129,13 +129,15 @@ namespace TVServices.Tests
         /// <summary>Apart from the test class, whose static settings need the registry.</summary>
         static class FreshDomain
         {
+            public static readonly string[] ValueNames = { "DBQ", "ProviderFactory", "ConnectionString" };
+
             public static void Connect()
             {
                 AppDomain domain = AppDomain.CurrentDomain;
                 if (domain.GetData("key") != null)
                 {
                     RegistryKey key = Registry.LocalMachine.CreateSubKey((string)domain.GetData("key"));
-                    foreach (string name in new[] { "DBQ", "ProviderFactory", "ConnectionString" })
+                    foreach (string name in ValueNames)
                     {
                         key.SetValue(name, domain.GetData(name));
                     }
