@@ -30,11 +30,11 @@ CREATE DATABASE \`$db\` CHARACTER SET utf8mb4;
 CREATE USER IF NOT EXISTS '$db'@'localhost' IDENTIFIED BY '$db';
 GRANT ALL ON \`$db\`.* TO '$db'@'localhost';
 SQL
-mysql "$db" < "$here/001_TVServicesCore/install/schema.sql"
+mysql "$db" < "$here/TVServices.Core/install/schema.sql"
 
 mkdir -p "$data/logs" "$data/Recordings"
 sed -e "s|RECORDING_DIRECTORY|$data/Recordings|" -e "s|EXTEND_URL|$extend|" \
-  "$here/001_TVServicesCore/install/settings.xml" > "$data/settings.xml"
+  "$here/TVServices.Core/install/settings.xml" > "$data/settings.xml"
 cp "$here/stubs/TVServices.MultiMedia/broadcast.xml" "$data/broadcast.xml"
 
 reg=$(mktemp --suffix=.cs)
