@@ -10,7 +10,7 @@ using TVServices.Core;
 using TVServices.MultiMedia;
 using WinTVPublic.Internal;
 using NativeMMS;
-using ServiceFactory2 = TVServices.MultiMedia.ServiceFactory;
+using MultiMediaServiceFactory = TVServices.MultiMedia.ServiceFactory;
 
 
 namespace WinTVPublic
@@ -89,7 +89,7 @@ namespace WinTVPublic
 			}
 			if (controller == null)
             {
-				controller = ServiceFactory2.GetInstance(windowHandle).GetLiveTVController(windowHandle, channel);
+				controller = MultiMediaServiceFactory.GetInstance(windowHandle).GetLiveTVController(windowHandle, channel);
 			}
 			else
 			{

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Xml;
 using TVServices.MultiMedia;
-using ServiceFactory2 = TVServices.MultiMedia.ServiceFactory;
+using MultiMediaServiceFactory = TVServices.MultiMedia.ServiceFactory;
 
 namespace WinTVPublic
 {
@@ -26,7 +26,7 @@ namespace WinTVPublic
 		{
 			if (controller == null)
 			{
-				controller = ServiceFactory2.GetInstance(windowHandle).GetPlaybackController(windowHandle);
+				controller = MultiMediaServiceFactory.GetInstance(windowHandle).GetPlaybackController(windowHandle);
 			}
 			return controller.StartPlayback(filename);
 		}

@@ -1,7 +1,7 @@
 using System;
 using TVServices.Core;
 using TVServices.MultiMedia;
-using ServiceFactory2 = TVServices.MultiMedia.ServiceFactory;
+using MultiMediaServiceFactory = TVServices.MultiMedia.ServiceFactory;
 
 namespace WinTVPublic
 {
@@ -27,7 +27,7 @@ namespace WinTVPublic
 		/// </summary>
 		public bool StartRecording()
 		{
-			controller = ServiceFactory2.GetInstance(IntPtr.Zero).GetLiveTVController(IntPtr.Zero, channel);
+			controller = MultiMediaServiceFactory.GetInstance(IntPtr.Zero).GetLiveTVController(IntPtr.Zero, channel);
 			if (!controller.StartLiveTV(channel, false))
 			{
 				controller.Stop();

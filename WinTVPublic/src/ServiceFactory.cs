@@ -6,7 +6,7 @@ using TVServices.Core;
 using TVServices.MultiMedia;
 using TVServices.MultiMedia.Wizard;
 using WinTVPublic.Scanner;
-using ServiceFactory2 = TVServices.MultiMedia.ServiceFactory;
+using MultiMediaServiceFactory = TVServices.MultiMedia.ServiceFactory;
 
 namespace WinTVPublic
 {
@@ -30,17 +30,15 @@ namespace WinTVPublic
 			// because of the tuner service.
 			try
 			{
-				ServiceFactory2 sf2 = ServiceFactory2.GetInstance(IntPtr.Zero);
-				sf2.CheckForNewDevices();
+				MultiMediaServiceFactory.GetInstance(IntPtr.Zero).CheckForNewDevices();
 			}
 			catch (Exception ex) {} 
 		}
 		
 		public static ServiceFactory GetInstance()
 		{
-			// The helper is fetched only for its side effect of creating its instance; the result
-			// is never used.
-			DatabaseHelper h = DatabaseHelper.GetInstance();
+			// The helper is fetched only for its side effect of creating its instance.
+			DatabaseHelper.GetInstance();
 			return singleton;
 		}
 		
@@ -198,8 +196,7 @@ namespace WinTVPublic
 		
 		public string GetSystemStatus() 
 		{
-			ServiceFactory2 sf2 = ServiceFactory2.GetInstance(IntPtr.Zero);
-			string s = sf2.GetServerStatus();
+			string s = MultiMediaServiceFactory.GetInstance(IntPtr.Zero).GetServerStatus();
 			// Only ampersands are escaped, so the status text can sit inside XML; other markup
 			// characters are left as they are.
 			s = s.Replace("&", "&amp;");
@@ -244,7 +241,7 @@ namespace WinTVPublic
 			DateTime endTime = UTCTime.AddSeconds(durationInSeconds);
 			ScheduledRecording sRecord = null;
 			// Nothing is saved when the service reports a clash; the caller then gets null.
-			if (ServiceFactory2.GetInstance(IntPtr.Zero).RecordingPossible(channel, UTCTime, endTime,null))
+			if (MultiMediaServiceFactory.GetInstance(IntPtr.Zero).RecordingPossible(channel, UTCTime, endTime,null))
 			{
 				sRecord = new ScheduledRecording();
 				sRecord.Channel = channel.PreferredNumber;
@@ -262,7 +259,7 @@ namespace WinTVPublic
 
 				//Wait 2 seconds ...
 				System.Threading.Thread.Sleep(2000);
-				ServiceFactory2.GetInstance(IntPtr.Zero).ReloadSchedule();
+				MultiMediaServiceFactory.GetInstance(IntPtr.Zero).ReloadSchedule();
 			}
 			return sRecord;
 		}
@@ -294,7 +291,7 @@ namespace WinTVPublic
 			System.Threading.Thread.Sleep(2000);
 			// The pauses around processing give the service time to pick up the saved rule before
 			// the call returns.
-			ServiceFactory2.GetInstance(IntPtr.Zero).ProcessRecurring(recur);
+			MultiMediaServiceFactory.GetInstance(IntPtr.Zero).ProcessRecurring(recur);
 
 			System.Threading.Thread.Sleep(500);
 			
@@ -319,19 +316,15 @@ namespace WinTVPublic
 		public ILiveTVServices StartLiveTV_C(IntPtr windowHandle, IChannel channel)
 		{
 			// The cast throws if the COM caller passes an IChannel that is not a Channel.
-			Channel newChannel = (Channel)channel;
-			return StartLiveTV(windowHandle, newChannel);
+			return StartLiveTV(windowHandle, (Channel)channel);
 		}
 		
 		public IPlaybackServices StartPlayback_C(IntPtr windowHandle, IntPtr bstrFilename )
 		{
-			string filename;
 			// The pointer must be a BSTR; a zero pointer gives a null name, which then fails the
 			// file check.
-			filename = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(bstrFilename);
-			PlaybackServices ps; 
-			ps = StartPlayback(windowHandle, filename);
-			return ps;
+			string filename = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(bstrFilename);
+			return StartPlayback(windowHandle, filename);
 		}
 		
 		public IBoard[] GetBoards_C()
@@ -342,37 +335,27 @@ namespace WinTVPublic
 		
 		public IChannelScan GetChannelScannerDVBT_C(IBoard theBoard)
 		{
-			Board newBoard = (Board)theBoard;
-			ChannelScanDVBT scanner = GetChannelScannerDVBT(newBoard);
-			return scanner;
+			return GetChannelScannerDVBT((Board)theBoard);
 		}
 		
 		public IChannelScan GetChannelScannerATSC_C(IBoard theBoard, int startChannel, int endChannel)
 		{
-			Board newBoard = (Board)theBoard;
-			ChannelScanATSC scanner = GetChannelScannerATSC(newBoard, startChannel, endChannel );
-			return scanner;
+			return GetChannelScannerATSC((Board)theBoard, startChannel, endChannel);
 		}
 		
 		public IChannelScan GetChannelScannerQAM_C(IBoard theBoard, int startChannel, int endChannel)
 		{
-			Board newBoard = (Board)theBoard;
-			ChannelScanQAM scanner = GetChannelScannerQAM(newBoard, startChannel, endChannel );
-			return scanner;
+			return GetChannelScannerQAM((Board)theBoard, startChannel, endChannel);
 		}
 		
 		public IChannelScan GetChannelScannerAnalog_C(IBoard theBoard, int countryCode, AnalogTuningType analogTuningType)
 		{
-			Board newBoard = (Board)theBoard;
-			ChannelScanAnalog scanner = GetChannelScannerAnalog(newBoard, countryCode, analogTuningType );
-			return scanner;
+			return GetChannelScannerAnalog((Board)theBoard, countryCode, analogTuningType);
 		}
 		
 		public IChannelScanDVBS GetChannelScannerDVBS_C(IBoard theBoard)
 		{
-			Board newBoard = (Board)theBoard;
-			ChannelScanDVBS scanner = GetChannelScannerDVBS(newBoard);
-			return scanner;
+			return GetChannelScannerDVBS((Board)theBoard);
 		}
 		
 	}

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using TVServices.Core;
 using TVServices.MultiMedia;
-using ServiceFactory2 = TVServices.MultiMedia.ServiceFactory;
+using MultiMediaServiceFactory = TVServices.MultiMedia.ServiceFactory;
 
 namespace WinTVPublic.Scanner
 {
@@ -53,7 +53,7 @@ namespace WinTVPublic.Scanner
 
 		private void Scan()
 		{
-			LiveTVController controller = ServiceFactory2.GetInstance(IntPtr.Zero).GetLiveTVController(IntPtr.Zero, null);
+			LiveTVController controller = MultiMediaServiceFactory.GetInstance(IntPtr.Zero).GetLiveTVController(IntPtr.Zero, null);
 			try
 			{
 				List<Channel> probes = GetProbes();
