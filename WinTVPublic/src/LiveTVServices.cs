@@ -592,12 +592,12 @@ namespace WinTVPublic
 				if (type == "DVBSubtitle")
 				{
 					int pid = int.Parse(doc.SelectSingleNode("/Subtitle/PID").InnerText);
-					subtitleRenderer = new WinTVPublic.Internal.DVBSubtitleRenderer(controller, pid, controller.GetClearColor());
+					subtitleRenderer = new DVBSubtitleRenderer(controller, pid, controller.GetClearColor());
 
 				}
 				else if (type == "ClosedCaptions")
 				{
-					subtitleRenderer = new WinTVPublic.Internal.CCSubtitleRenderer(controller, controller.GetClearColor());
+					subtitleRenderer = new CCSubtitleRenderer(controller, controller.GetClearColor());
 				}
 				else if (type == "TeletextSubtitle")
 				{
@@ -707,15 +707,13 @@ namespace WinTVPublic
 		public int GetSignalQuality()
 		{
 			// With no controller, before tuning or after Stop, there is no signal.
-			int quality = controller != null ? controller.GetSignalQuality() : 0;
-			return quality;
+			return controller != null ? controller.GetSignalQuality() : 0;
 		}
 		public int GetSignalStrength()
 		{
 			// The created server object is not used.
-			TVServer ss = new TVServer();
-			int strength = controller != null ? controller.GetSignalStrength() : 0;
-			return strength;
+			new TVServer();
+			return controller != null ? controller.GetSignalStrength() : 0;
 		}
 		
 		#region wrappers
@@ -785,11 +783,8 @@ namespace WinTVPublic
 		
 		public int StartRecording_C(IntPtr bstrFilename)
 		{
-			string filename;
-			filename = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(bstrFilename);
-			bool retStart = this.StartRecording(filename);
-			int retVal = retStart ? 1 : 0;
-			return retVal;
+			string filename = Marshal.PtrToStringBSTR(bstrFilename);
+			return this.StartRecording(filename) ? 1 : 0;
 		}
 
 		public void StopRecording_C()
@@ -807,13 +802,11 @@ namespace WinTVPublic
 		}
 		public void SetMute_C(bool mute)
 		{
-			this.SetMute((mute ? 1 : 0) > 0);
+			this.SetMute(mute);
 		}
 		public int IsMuted_C()
 		{
-			bool isMuted;
-			isMuted =this.IsMuted();
-			if (!isMuted)
+			if (!this.IsMuted())
 				return 0;
 			return 1;
 		}
@@ -830,9 +823,7 @@ namespace WinTVPublic
 		
 		public int HasSignal_C()
 		{
-			bool hasSignal;
-			hasSignal = this.HasSignal();
-			if (hasSignal)
+			if (this.HasSignal())
 			{
 				return 1;
 			}
@@ -854,8 +845,7 @@ namespace WinTVPublic
 	    
 	    public int GetSubtitleStreamCount_C()
 		{
-			List<SubtitleDescriptor> subtitleDescriptors = GetSubtitleStreams();
-			return subtitleDescriptors.Count;
+			return GetSubtitleStreams().Count;
 		}
 
 		public SubtitleDescriptor GetSubtitleStream_C(int index)
@@ -881,10 +871,7 @@ namespace WinTVPublic
 		
 		public int GetAudioStreamCount_C()
 		{
-			List<AudioDescriptor> audioDescriptors = new List<AudioDescriptor>();
-			audioDescriptors = GetAudioStreams();
-
-			return audioDescriptors.Count;
+			return GetAudioStreams().Count;
 		}
 
 		public AudioDescriptor GetAudioStream_C(int index)

@@ -34,6 +34,6 @@ namespace WinTVPublic.Scanner
 
         int Configure_LNB_C(int iIndex, IntPtr bstrSatelliteName,   int iLowOsc, int iSwitch, int iHighOsc, int iEnabled);
 
-        int Configure_LNBs_C(int dt);
+        int Configure_LNBs_C(int diseqcType);
     }
 }

@@ -77,9 +77,9 @@ namespace WinTVPublic.Scanner
 		/// <summary>
 		/// Saves the LNBs and the DiSEqC mode (a BoardSourceDVBS.DiseqcType value).
 		/// </summary>
-		public int Configure_LNBs_C(int dt)
+		public int Configure_LNBs_C(int diseqcType)
 		{
-			source.Diseqc = (BoardSourceDVBS.DiseqcType)dt;
+			source.Diseqc = (BoardSourceDVBS.DiseqcType)diseqcType;
 			source.SaveLNBs();
 			return 1;
 		}
