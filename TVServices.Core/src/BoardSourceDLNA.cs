@@ -1,7 +1,7 @@
 namespace TVServices.Core
 {
     /// <summary>
-    /// Board source type defined in this file.
+    /// DLNA source with no settings beyond the base row.
     /// </summary>
     public class BoardSourceDLNA : BoardSource
     {

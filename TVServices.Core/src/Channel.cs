@@ -511,12 +511,12 @@ namespace TVServices.Core
 
                 dbCommand.CommandText = "select count(*) from privitiaBoardChannels where channel_id=" + id + " and board_id=" + board.BoardID;
 
-                object countx = dbCommand.ExecuteScalar();
+                object countResult = dbCommand.ExecuteScalar();
                 int count = 0;
                 // count(*) returns a number, and the null check only guards the conversion.
-                if (!Convert.IsDBNull(countx))
+                if (!Convert.IsDBNull(countResult))
                 {
-                    count = Convert.ToInt32(countx);
+                    count = Convert.ToInt32(countResult);
                 }
                 dbCommand.Dispose();
 
@@ -524,11 +524,11 @@ namespace TVServices.Core
                 {
                     try
                     {
-                        DbCommand dbCommand1 = dbConnection.CreateCommand();
+                        DbCommand insertMapping = dbConnection.CreateCommand();
 
-                        dbCommand1.CommandText = "insert into privitiaBoardChannels (board_id, channel_id) values (" + board.BoardID + ", " + id + ")";
+                        insertMapping.CommandText = "insert into privitiaBoardChannels (board_id, channel_id) values (" + board.BoardID + ", " + id + ")";
 
-                        dbCommand1.ExecuteNonQuery();
+                        insertMapping.ExecuteNonQuery();
 
                     }
                     catch (Exception e)
@@ -646,13 +646,13 @@ namespace TVServices.Core
 
                     dbCommand.ExecuteNonQuery();
 
-                    DbCommand serviceID_sql = dbConnection.CreateCommand();
+                    DbCommand identityCommand = dbConnection.CreateCommand();
                     // @@identity returns the last identity generated on this connection. It must
                     // run right after each insert whose id it is meant to read: once for the
                     // service, and again below for the channel.
-                    serviceID_sql.CommandText = "select @@identity";
+                    identityCommand.CommandText = "select @@identity";
 
-                    object newID = serviceID_sql.ExecuteScalar();
+                    object newID = identityCommand.ExecuteScalar();
 
                     serviceID = Convert.ToInt32(newID);
 
@@ -665,40 +665,40 @@ namespace TVServices.Core
                         description = this.description;
                     }
 
-                    DbCommand dbCommand0 = dbConnection.CreateCommand();
+                    DbCommand insertChannel = dbConnection.CreateCommand();
                     // The parameter list reads name, description, epg_source, last_used, while the
                     // Add calls below run name, description, last_used, epg_source. Values are
                     // assigned by index in the column order, so positions 2 and 3 carry epg_source
                     // and last_used.
-                    dbCommand0.CommandText = "insert into privitiaChannels (service_id, preferred_name, preferred_number, description, channel_type, epg_source, last_used) values (" + serviceID + @", ?, " + preferredNumber + @", ?, 'TV', ?, ?)";
+                    insertChannel.CommandText = "insert into privitiaChannels (service_id, preferred_name, preferred_number, description, channel_type, epg_source, last_used) values (" + serviceID + @", ?, " + preferredNumber + @", ?, 'TV', ?, ?)";
 
-                    dbCommand0.Parameters.Add(db.GetDatabaseParameter("@preferred_name", DbType.String));
-                    dbCommand0.Parameters.Add(db.GetDatabaseParameter("@description", DbType.String));
-                    dbCommand0.Parameters.Add(db.GetDatabaseParameter("@last_used", DbType.DateTime));
-                    dbCommand0.Parameters.Add(db.GetDatabaseParameter("@epg_source", DbType.String));
+                    insertChannel.Parameters.Add(db.GetDatabaseParameter("@preferred_name", DbType.String));
+                    insertChannel.Parameters.Add(db.GetDatabaseParameter("@description", DbType.String));
+                    insertChannel.Parameters.Add(db.GetDatabaseParameter("@last_used", DbType.DateTime));
+                    insertChannel.Parameters.Add(db.GetDatabaseParameter("@epg_source", DbType.String));
 
 
-                    dbCommand0.Parameters[0].Value = preferredName;
-                    dbCommand0.Parameters[0].DbType = DbType.String;
+                    insertChannel.Parameters[0].Value = preferredName;
+                    insertChannel.Parameters[0].DbType = DbType.String;
                     //Issue217
-                    dbCommand0.Parameters[0].Size = preferredName.Length;
+                    insertChannel.Parameters[0].Size = preferredName.Length;
 
-                    dbCommand0.Parameters[1].Value = description;
-                    dbCommand0.Parameters[1].DbType = DbType.String;
+                    insertChannel.Parameters[1].Value = description;
+                    insertChannel.Parameters[1].DbType = DbType.String;
                     //Issue217
-                    dbCommand0.Parameters[1].Size = description.Length;
+                    insertChannel.Parameters[1].Size = description.Length;
 
-                    dbCommand0.Parameters[2].Value = epgSource;
-                    dbCommand0.Parameters[2].DbType = DbType.String;
+                    insertChannel.Parameters[2].Value = epgSource;
+                    insertChannel.Parameters[2].DbType = DbType.String;
                     //Issue217
-                    dbCommand0.Parameters[2].Size = epgSource == null ? 0 : epgSource.Length;
+                    insertChannel.Parameters[2].Size = epgSource == null ? 0 : epgSource.Length;
 
-                    dbCommand0.Parameters[3].Value = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
-                    dbCommand0.Parameters[3].DbType = DbType.DateTime;
+                    insertChannel.Parameters[3].Value = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
+                    insertChannel.Parameters[3].DbType = DbType.DateTime;
 
-                    dbCommand0.ExecuteNonQuery();
+                    insertChannel.ExecuteNonQuery();
 
-                    newID = serviceID_sql.ExecuteScalar();
+                    newID = identityCommand.ExecuteScalar();
 
                     id = Convert.ToInt32(newID);
 
@@ -712,11 +712,11 @@ namespace TVServices.Core
                     {
                         try
                         {
-                            DbCommand dbCommand1 = dbConnection.CreateCommand();
+                            DbCommand insertMapping = dbConnection.CreateCommand();
 
-                            dbCommand1.CommandText = "insert into privitiaBoardChannels (board_id, channel_id) values (" + board.BoardID + ", " + id + ")";
+                            insertMapping.CommandText = "insert into privitiaBoardChannels (board_id, channel_id) values (" + board.BoardID + ", " + id + ")";
 
-                            dbCommand1.ExecuteNonQuery();
+                            insertMapping.ExecuteNonQuery();
                             // Clearing impliedMapping after a successful board link keeps a later
                             // Save() from trying to link again.
                             impliedMapping = null;
@@ -741,29 +741,29 @@ namespace TVServices.Core
                         // The analogue id is worked out as max(id)+1, or 1 on an empty table, and
                         // is not read from an identity.
                         analog.CommandText = "select max(id) from privitiaServiceAnalogue";
-                        object aID = analog.ExecuteScalar();
-                        int anID = 1;
-                        if (!Convert.IsDBNull(aID))
+                        object maxAnalogueID = analog.ExecuteScalar();
+                        int analogueID = 1;
+                        if (!Convert.IsDBNull(maxAnalogueID))
                         {
-                            anID = Convert.ToInt32(aID)+1;
+                            analogueID = Convert.ToInt32(maxAnalogueID)+1;
                         }
-                        serviceID_sql.Dispose();
+                        identityCommand.Dispose();
 
                         // With a blaster, video_format stores the preferred number instead of the
                         // video format.
-                        int f = videoFormat;
+                        int storedVideoFormat = videoFormat;
                         if (useBlaster)
                         {
-                            f = preferredNumber;
+                            storedVideoFormat = preferredNumber;
                         }
-                        int b = 0;
+                        int blasterFlag = 0;
                         if (useBlaster)
                         {
-                            b = 1;
+                            blasterFlag = 1;
                         }
 
                         dbCommand = dbConnection.CreateCommand();
-                        dbCommand.CommandText = "insert into privitiaServiceAnalogue (id, parent_id, broadcast_source, video_format, tuner_format, use_blaster, audio_input, last_used) values (" + anID + ", "+serviceID+", " + broadcastSource + ", " + f + ", " + tunerFormat + ", " + b + @", " + audioInput + ", ?)";
+                        dbCommand.CommandText = "insert into privitiaServiceAnalogue (id, parent_id, broadcast_source, video_format, tuner_format, use_blaster, audio_input, last_used) values (" + analogueID + ", "+serviceID+", " + broadcastSource + ", " + storedVideoFormat + ", " + tunerFormat + ", " + blasterFlag + @", " + audioInput + ", ?)";
                         dbCommand.Parameters.Add(db.GetDatabaseParameter("@last_used", DbType.DateTime));
                         dbCommand.Parameters[0].Value = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
                         dbCommand.Parameters[0].DbType = DbType.DateTime;
@@ -966,9 +966,9 @@ namespace TVServices.Core
             DbConnection dbConnection = null;
             try
             {
-                // Suite id -2 is served entirely by ExtendClient, and this database is not
+                // The extend suite is served entirely by ExtendClient, and this database is not
                 // queried.
-                if (channelSuite != null && channelSuite.ID == -2)
+                if (channelSuite != null && channelSuite.ID == ChannelSuite.EXTEND_SUITE)
                 {
                     return ExtendClient.GetAllChannels(channelSuite);
                 }
@@ -1228,9 +1228,9 @@ namespace TVServices.Core
                 delSuiteSet.Parameters.Add(db.GetDatabaseParameter("@channel_id", DbType.Int32));
                 delSuiteSet.Prepare();
 
-                DbCommand dbCommand7 = dbConnection.CreateCommand();
-                dbCommand7.CommandText = "delete from privitiaSuiteSet where channel_id not in (select id from privitiaChannels)";
-                dbCommand7.Prepare();
+                DbCommand delOrphanSuiteSets = dbConnection.CreateCommand();
+                delOrphanSuiteSets.CommandText = "delete from privitiaSuiteSet where channel_id not in (select id from privitiaChannels)";
+                delOrphanSuiteSets.Prepare();
 
                 DbCommand delSrvDigital = dbConnection.CreateCommand();
                 delSrvDigital.CommandText = "delete from privitiaServiceDigital where parent_id = ?";
@@ -1264,7 +1264,6 @@ namespace TVServices.Core
                     if (channel.ID != 0)
                     {
                         Logger.Debug("deleting: " + channel.preferredName);
-                        DateTime now = DateTime.Now;
 
                         delPids.Parameters[0].Value = channel.serviceID;
                         delPids.Parameters[0].DbType = DbType.Int32;
@@ -1299,10 +1298,10 @@ namespace TVServices.Core
                     }
                 }
                 // Orphaned suite rows are cleared once, after the whole list has been processed.
-                dbCommand7.ExecuteNonQuery();
+                delOrphanSuiteSets.ExecuteNonQuery();
 
                 delPids.Dispose();
-                dbCommand7.Dispose();
+                delOrphanSuiteSets.Dispose();
                 delSrvAnalogue.Dispose();
                 delSrvDigital.Dispose();
                 delChannels.Dispose();

@@ -13,8 +13,8 @@ namespace TVServices.Core
     public class ChannelSuite
     {
         /// <summary>
-        /// Not read anywhere in this class; ids here fall into bands, where 1 is skipped on save
-        /// and 100 and up are custom groups.
+        /// The suite whose channels a remote server lists through ExtendClient. The other ids fall
+        /// into bands, where 1 is skipped on save and 100 and up are custom groups.
         /// </summary>
         public const int EXTEND_SUITE = -2;
         private int id = -1;
@@ -85,7 +85,7 @@ namespace TVServices.Core
         /// Derives the id for a new suite as 2 plus the number of non-matching suites with id below
         /// 100. Example: with suites 1 and 2 present, a new one gets id 4.
         /// </summary>
-        public static ChannelSuite GetSuiteByName(String name, bool createIfNotFOund)
+        public static ChannelSuite GetSuiteByName(String name, bool createIfNotFound)
         {
             ChannelSuite suite = null;
             int nextSuiteId = 2;
@@ -112,7 +112,7 @@ namespace TVServices.Core
 
             if (suite == null)
             {
-                if (createIfNotFOund)
+                if (createIfNotFound)
                 {
                     suite = new ChannelSuite();
                     suite.name = name;
@@ -312,15 +312,15 @@ namespace TVServices.Core
 
                         // Channels must be non-null; suites from GetAllSuites have null Channels
                         // and would throw here.
-                        foreach (Channel tuning in suite.channels)
+                        foreach (Channel channel in suite.channels)
                         {
                             dbChanSuiteCommand.Parameters[0].Value = suite.ID;
                             dbChanSuiteCommand.Parameters[0].DbType = DbType.Int32;
 
-                            dbChanSuiteCommand.Parameters[1].Value = tuning.ID;
+                            dbChanSuiteCommand.Parameters[1].Value = channel.ID;
                             dbChanSuiteCommand.Parameters[1].DbType = DbType.Int32;
 
-                            dbChanSuiteCommand.Parameters[2].Value = tuning.Enabled;
+                            dbChanSuiteCommand.Parameters[2].Value = channel.Enabled;
                             dbChanSuiteCommand.Parameters[2].DbType = DbType.Boolean;
                             
                             dbChanSuiteCommand.ExecuteNonQuery();

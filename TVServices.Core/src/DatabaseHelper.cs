@@ -167,13 +167,13 @@ namespace TVServices.Core
             // add epg_source to the privitiaChannels table
             try
             {
-                DbCommand channelsgx = dbConnection.CreateCommand();
-                channelsgx.CommandText = "ALTER TABLE privitiaChannels ADD COLUMN epg_source VARCHAR(200)";
-                channelsgx.ExecuteNonQuery();
+                DbCommand dbCommand = dbConnection.CreateCommand();
+                dbCommand.CommandText = "ALTER TABLE privitiaChannels ADD COLUMN epg_source VARCHAR(200)";
+                dbCommand.ExecuteNonQuery();
 
-                channelsgx = dbConnection.CreateCommand();
-                channelsgx.CommandText = "update privitiaChannels set epg_source='default'";
-                channelsgx.ExecuteNonQuery();
+                dbCommand = dbConnection.CreateCommand();
+                dbCommand.CommandText = "update privitiaChannels set epg_source='default'";
+                dbCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
             {

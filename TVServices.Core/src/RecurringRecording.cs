@@ -195,7 +195,7 @@ namespace TVServices.Core
                 System.Data.Common.DbCommand dbCmd;
                 System.Data.Common.DbCommand dbLastIDCmd;
                 object queryResult;
-                System.Data.Common.DbCommand dbIDCmd;
+                System.Data.Common.DbCommand dbUpdateCmd;
 
                 // check to see if we are adding or updating
                 if (this.id == 0)
@@ -264,10 +264,10 @@ namespace TVServices.Core
                 }
                 else
                 {  // update
-                    dbIDCmd = con.CreateCommand();
+                    dbUpdateCmd = con.CreateCommand();
                     // Same positional placeholder order as the insert: name, start date, end date,
                     // conversion, start time, end time.
-                    dbIDCmd.CommandText = "update privitiaRecurringRecording set " +
+                    dbUpdateCmd.CommandText = "update privitiaRecurringRecording set " +
                                     "CHANNEL=" + channel +
                                     ", RECORDING_NAME=?, RECURRENCE_TYPE=" +
                                     recurrenceType + ", RECURRING_START_DATE=?, RECURRING_END_DATE=?, DAY_MASK=" +
@@ -280,32 +280,32 @@ namespace TVServices.Core
                                     ", AT_COMPLETION=" + atCompletion +
                                     "  where ID = " + id;
 
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@RECORDING_NAME", System.Data.DbType.String));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@RECURRING_START_DATE", System.Data.DbType.DateTime));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@RECURRING_END_DATE", System.Data.DbType.DateTime));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@CONVERSION", System.Data.DbType.String));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@START_TIME", System.Data.DbType.DateTime));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@END_TIME", System.Data.DbType.DateTime));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@RECORDING_NAME", System.Data.DbType.String));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@RECURRING_START_DATE", System.Data.DbType.DateTime));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@RECURRING_END_DATE", System.Data.DbType.DateTime));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@CONVERSION", System.Data.DbType.String));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@START_TIME", System.Data.DbType.DateTime));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@END_TIME", System.Data.DbType.DateTime));
 
-                    dbIDCmd.Parameters[0].Value = recordingName;
-                    dbIDCmd.Parameters[0].DbType = System.Data.DbType.String;
+                    dbUpdateCmd.Parameters[0].Value = recordingName;
+                    dbUpdateCmd.Parameters[0].DbType = System.Data.DbType.String;
 
-                    dbIDCmd.Parameters[1].Value = new DateTime(recurringStartDate.Year, recurringStartDate.Month, recurringStartDate.Day, recurringStartDate.Hour, recurringStartDate.Minute, recurringStartDate.Second);
-                    dbIDCmd.Parameters[1].DbType = System.Data.DbType.DateTime;
+                    dbUpdateCmd.Parameters[1].Value = new DateTime(recurringStartDate.Year, recurringStartDate.Month, recurringStartDate.Day, recurringStartDate.Hour, recurringStartDate.Minute, recurringStartDate.Second);
+                    dbUpdateCmd.Parameters[1].DbType = System.Data.DbType.DateTime;
 
-                    dbIDCmd.Parameters[2].Value = new DateTime(recurringEndDate.Year, recurringEndDate.Month, recurringEndDate.Day, recurringEndDate.Hour, recurringEndDate.Minute, recurringEndDate.Second);
-                    dbIDCmd.Parameters[2].DbType = System.Data.DbType.DateTime;
+                    dbUpdateCmd.Parameters[2].Value = new DateTime(recurringEndDate.Year, recurringEndDate.Month, recurringEndDate.Day, recurringEndDate.Hour, recurringEndDate.Minute, recurringEndDate.Second);
+                    dbUpdateCmd.Parameters[2].DbType = System.Data.DbType.DateTime;
 
-                    dbIDCmd.Parameters[3].Value = conversion;
-                    dbIDCmd.Parameters[3].DbType = System.Data.DbType.String;
+                    dbUpdateCmd.Parameters[3].Value = conversion;
+                    dbUpdateCmd.Parameters[3].DbType = System.Data.DbType.String;
 
-                    dbIDCmd.Parameters[4].Value = new DateTime(startTime.Year, startTime.Month, startTime.Day, startTime.Hour, startTime.Minute, startTime.Second);
-                    dbIDCmd.Parameters[4].DbType = System.Data.DbType.DateTime;
+                    dbUpdateCmd.Parameters[4].Value = new DateTime(startTime.Year, startTime.Month, startTime.Day, startTime.Hour, startTime.Minute, startTime.Second);
+                    dbUpdateCmd.Parameters[4].DbType = System.Data.DbType.DateTime;
 
-                    dbIDCmd.Parameters[5].Value = new DateTime(endTime.Year, endTime.Month, endTime.Day, endTime.Hour, endTime.Minute, endTime.Second);
-                    dbIDCmd.Parameters[5].DbType = System.Data.DbType.DateTime;
+                    dbUpdateCmd.Parameters[5].Value = new DateTime(endTime.Year, endTime.Month, endTime.Day, endTime.Hour, endTime.Minute, endTime.Second);
+                    dbUpdateCmd.Parameters[5].DbType = System.Data.DbType.DateTime;
 
-                    dbIDCmd.ExecuteNonQuery();
+                    dbUpdateCmd.ExecuteNonQuery();
                 }
 
                 DatabaseHelper.GetInstance().FreeDatabaseConnection(con);

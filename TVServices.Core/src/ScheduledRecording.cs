@@ -193,7 +193,7 @@ namespace TVServices.Core
                 System.Data.Common.DbCommand dbCmd;
                 System.Data.Common.DbCommand dbLastIDCmd;
                 object queryResult;
-                System.Data.Common.DbCommand dbIDCmd;
+                System.Data.Common.DbCommand dbUpdateCmd;
 
                 // check to see if we are adding or updating
                 if (this.id == 0)
@@ -243,8 +243,8 @@ namespace TVServices.Core
                 }
                 else
                 {  // update
-                    dbIDCmd = con.CreateCommand();
-                    dbIDCmd.CommandText = "update privitiaScheduledRecording set " +
+                    dbUpdateCmd = con.CreateCommand();
+                    dbUpdateCmd.CommandText = "update privitiaScheduledRecording set " +
                         "CHANNEL=" + channel +
                         ", RECORDING_NAME=?, STATUS=" + status +
                         ", REASON=?, PRE_PADDING=" + prePadding +
@@ -254,28 +254,28 @@ namespace TVServices.Core
                         ", AT_COMPLETION=" + atCompletion +
                         " where ID = " + id;
 
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@RECORDING_NAME", System.Data.DbType.String));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@REASON", System.Data.DbType.String));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@START_TIME", System.Data.DbType.DateTime));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@END_TIME", System.Data.DbType.DateTime));
-                    dbIDCmd.Parameters.Add(db.GetDatabaseParameter("@CONVERSION", System.Data.DbType.String));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@RECORDING_NAME", System.Data.DbType.String));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@REASON", System.Data.DbType.String));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@START_TIME", System.Data.DbType.DateTime));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@END_TIME", System.Data.DbType.DateTime));
+                    dbUpdateCmd.Parameters.Add(db.GetDatabaseParameter("@CONVERSION", System.Data.DbType.String));
 
-                    dbIDCmd.Parameters[0].Value = recordingName;
-                    dbIDCmd.Parameters[0].DbType = System.Data.DbType.String;
+                    dbUpdateCmd.Parameters[0].Value = recordingName;
+                    dbUpdateCmd.Parameters[0].DbType = System.Data.DbType.String;
 
-                    dbIDCmd.Parameters[1].Value = reason;
-                    dbIDCmd.Parameters[1].DbType = System.Data.DbType.String;
+                    dbUpdateCmd.Parameters[1].Value = reason;
+                    dbUpdateCmd.Parameters[1].DbType = System.Data.DbType.String;
 
-                    dbIDCmd.Parameters[2].Value = new DateTime(startTime.Year, startTime.Month, startTime.Day, startTime.Hour, startTime.Minute, startTime.Second);
-                    dbIDCmd.Parameters[2].DbType = System.Data.DbType.DateTime;
+                    dbUpdateCmd.Parameters[2].Value = new DateTime(startTime.Year, startTime.Month, startTime.Day, startTime.Hour, startTime.Minute, startTime.Second);
+                    dbUpdateCmd.Parameters[2].DbType = System.Data.DbType.DateTime;
 
-                    dbIDCmd.Parameters[3].Value = new DateTime(endTime.Year, endTime.Month, endTime.Day, endTime.Hour, endTime.Minute, endTime.Second);
-                    dbIDCmd.Parameters[3].DbType = System.Data.DbType.DateTime;
+                    dbUpdateCmd.Parameters[3].Value = new DateTime(endTime.Year, endTime.Month, endTime.Day, endTime.Hour, endTime.Minute, endTime.Second);
+                    dbUpdateCmd.Parameters[3].DbType = System.Data.DbType.DateTime;
 
-                    dbIDCmd.Parameters[4].Value = conversion;
-                    dbIDCmd.Parameters[4].DbType = System.Data.DbType.String;
+                    dbUpdateCmd.Parameters[4].Value = conversion;
+                    dbUpdateCmd.Parameters[4].DbType = System.Data.DbType.String;
 
-                    dbIDCmd.ExecuteNonQuery();
+                    dbUpdateCmd.ExecuteNonQuery();
                 }
 
                 DatabaseHelper.GetInstance().FreeDatabaseConnection(con);
@@ -290,7 +290,7 @@ namespace TVServices.Core
         public static List<ScheduledRecording> GetPendingRecordings()
         {
             // Pending (0) and recording (1) rows, earliest START_TIME first.
-            return ScheduledRecording.GetAllScheduledRecordings("where status < 2");
+            return ScheduledRecording.GetAllScheduledRecordings("where status < " + STATUS_COMPLETED);
 
         }
 
@@ -301,7 +301,7 @@ namespace TVServices.Core
         /// </summary>
         public static List<ScheduledRecording> GetReadyRecordings()
         {
-            List<ScheduledRecording> ret = ScheduledRecording.GetAllScheduledRecordings("where status >= 1", true);
+            List<ScheduledRecording> ret = ScheduledRecording.GetAllScheduledRecordings("where status >= " + STATUS_RECORDING, true);
 
             List<string> files = new List<string>();
             foreach (ScheduledRecording sr in ret)
@@ -329,7 +329,7 @@ namespace TVServices.Core
                         {
                             // can we actually open the file for read
                             // i.e. is it still being recorded to?
-                            bool canAcess = false;
+                            bool canAccess = false;
                             try {
                                 // FileShare.None makes the open fail while any other handle is
                                 // open on the file, for example while it is still being written.
@@ -339,7 +339,7 @@ namespace TVServices.Core
                                     System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
                                 if (fs != null)
                                 {
-                                    canAcess = true;
+                                    canAccess = true;
                                     fs.Close();
                                 }
                             }
@@ -348,7 +348,7 @@ namespace TVServices.Core
                             System.IO.FileInfo fi = new System.IO.FileInfo(filename);
                             // Files of 1,000,000 bytes or less are skipped. A 999,999-byte file is
                             // ignored; a 1,000,001-byte file is added.
-                            if (canAcess && fi.Length > 1000000L) // ignore files smaller than 1 meg
+                            if (canAccess && fi.Length > 1000000L) // ignore files smaller than 1 meg
                             {
                                 ScheduledRecording r = new ScheduledRecording();
                                 r.id = 0;
@@ -377,7 +377,7 @@ namespace TVServices.Core
                     // appear in the result with their new ids.
                     System.Threading.Thread.Sleep(2500);
                     // now reload the list
-                    ret = ScheduledRecording.GetAllScheduledRecordings("where status >= 1", true);
+                    ret = ScheduledRecording.GetAllScheduledRecordings("where status >= " + STATUS_RECORDING, true);
                 }
 
             }
@@ -406,11 +406,11 @@ namespace TVServices.Core
         }
         
         /// <summary>
-        /// Rows are sorted by START_TIME, ascending unless decending is true. A completed row whose
+        /// Rows are sorted by START_TIME, ascending unless descending is true. A completed row whose
         /// file is missing may have its Name switched to the other extension; those rows are saved
         /// after the reader is closed.
         /// </summary>
-        private static List<ScheduledRecording> GetAllScheduledRecordings(string clause, bool decending)
+        private static List<ScheduledRecording> GetAllScheduledRecordings(string clause, bool descending)
         {
             List<ScheduledRecording> results = new List<ScheduledRecording>();
             System.Data.Common.DbConnection con = null;
@@ -426,7 +426,7 @@ namespace TVServices.Core
                     cmd += " " + clause;
                 }
                 cmd += " order by START_TIME";
-                if (decending)
+                if (descending)
                 {
                     cmd += " DESC";
                 }

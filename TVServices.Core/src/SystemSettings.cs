@@ -144,13 +144,13 @@ namespace TVServices.Core
         return (string)settingsCache[xpath];
 
       // ... else retrieve it from the xml file...
-      string value = (string)defaultValue;
+      string value = defaultValue;
       // Only reached on a cache miss. The first lookup fixes the value: a later call with a
       // different defaultValue for the same xpath gets the cached one.
       XmlNode node = settingsDocument.SelectSingleNode(xpath);
       // When several nodes match, only the first in document order is read.
       if (node != null)
-        value = (string)node.InnerText;
+        value = node.InnerText;
       // ... and cache it for later request
       settingsCache[xpath] = value;
       // Value comes from InnerText, so child markup of the node is flattened into its text.
@@ -194,7 +194,7 @@ namespace TVServices.Core
     {
       // Queried on every call, so a change of the user's location setting is picked up without
       // restarting.
-      int geo = TVServices.Core.SystemSettings.GetUserGeoID(GEOCLASS_NATION);
+      int geo = GetUserGeoID(GEOCLASS_NATION);
       
       // The table is built once per instance and kept; GetCountryName does no locking while it
       // fills.
